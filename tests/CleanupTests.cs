@@ -38,9 +38,10 @@ namespace AkinClean.Tests
             typeof(Globals).Assembly.EntryPoint.Invoke(null, new object[] { new string[0] });
         }
 
-        private string MakeFile(string relativePath)
+        // A relative path is taken under SystemDrive; an absolute one as it is.
+        private string MakeFile(string path)
         {
-            string path = Path.Combine(systemDrive, relativePath);
+            path = Path.Combine(systemDrive, path);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, "x");
             return path;
@@ -71,8 +72,7 @@ namespace AkinClean.Tests
         {
             string startup = MakeFile("Users/" + user + "/AppData/Roaming/Microsoft/Windows/Start Menu/Programs/Startup/Akin.lnk");
             string publicDesktop = MakeFile("Users/Public/Desktop/Akin HyperSearch.lnk");
-            Directory.CreateDirectory(Path.GetDirectoryName(userDesktopFile));
-            File.WriteAllText(userDesktopFile, "x");
+            MakeFile(userDesktopFile);
             MakeFile(StartMenuFolder + "/Akin HyperSearch.lnk");
 
             Run();
