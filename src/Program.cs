@@ -102,6 +102,7 @@ namespace AkinClean
                         userAkinKey.DeleteValue("LPT");
                     if (userAkinKey.GetValue("LPTS") != null)
                         userAkinKey.DeleteValue("LPTS");
+                    userAkinKey.Close();
 
                     userAkinKey = Registry.CurrentUser.OpenSubKey(UserBRIDAVANRegistryKey, true);
                     bool onlyAkin = false;
@@ -112,6 +113,7 @@ namespace AkinClean
                     {
                         onlyAkin = true;
                     }
+                    userAkinKey.Close();
                     // DeleteSubKey is non-recursive and throws if this key still has subkeys.
                     Registry.CurrentUser.DeleteSubKey(UserAkinSubRegistryKey);
                     if (onlyAkin)
